@@ -45,6 +45,10 @@ public class BatteryInfo
         return ret;
     }
 
+    public static BatteryInfo GetBatteries() {
+        return Module.GetBatteries();
+    }
+
     public int storageCapacity() {
         int efficiency = 0;
         try {

@@ -70,7 +70,11 @@ static int ExecQuery(Object *services, const uint16_t *language, const uint16_t 
     const char *folder = getenv("HPBATTERY_WMI");
     char path[4096];
     FILE *file = NULL;
-    if (folder && snprintf(path, sizeof path, "%s/%d", folder, number) < (int)sizeof path) file = fopen(path, "rb");
+    if (folder)
+    {
+        snprintf(path, sizeof path, "%s/%d", folder, number);
+        file = fopen(path, "rb");
+    }
     if (file)
     {
         (*enumerator)->size = fread((*enumerator)->data, 1, sizeof (*enumerator)->data, file);

@@ -47,7 +47,7 @@ SafeArray *SafeArrayCreateVector(uint16_t vt, int lbound, uint32_t count)
 
 static int Check(SafeArray *array, const int *index)
 {
-    if (!array || !index) return E_INVALIDARG;
+    if (!array) return E_INVALIDARG;
     return *index < array->lbound || *index - array->lbound >= (int64_t)array->count ? DISP_E_BADINDEX : 0;
 }
 

@@ -35,7 +35,7 @@ static char *Read(const char *folder, const char *supply, const char *name, char
 
 int CallNtPowerInformation(int level, void *input, uint32_t inputLength, SYSTEM_BATTERY_STATE *state, uint32_t outputLength)
 {
-    if (level != SystemBatteryState || !state || outputLength < sizeof(SYSTEM_BATTERY_STATE)) return STATUS_INVALID_PARAMETER;
+    if (level != SystemBatteryState || outputLength < sizeof(SYSTEM_BATTERY_STATE)) return STATUS_INVALID_PARAMETER;
     const char *folder = getenv("HPBATTERY_POWER_SUPPLY") ? getenv("HPBATTERY_POWER_SUPPLY") : "/sys/class/power_supply";
     uint64_t full = 0, now = 0, power = 0;
     char line[256];

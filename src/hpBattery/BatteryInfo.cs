@@ -41,8 +41,7 @@ public class BatteryInfo
     }
 
     public static unsafe int GetSystemBatteryStatus(SYSTEM_BATTERY_STATE* batStat) {
-        int ret = Module.CallNtPowerInformation(5, null, 0, batStat, (uint)sizeof(SYSTEM_BATTERY_STATE));
-        return ret;
+        return Module.CallNtPowerInformation(5, null, 0, batStat, (uint)sizeof(SYSTEM_BATTERY_STATE));
     }
 
     public static BatteryInfo GetBatteries() {
